@@ -173,7 +173,7 @@ namespace XenoBreach
                 foreach (var f in Directory.GetFiles(BepInEx.Paths.ConfigPath, "com.zenrobex.xenobreach.*.txt"))
                 {
                     var name = Path.GetFileName(f);
-                    if (name == "com.zenrobex.xenobreach.saves.txt" || name == "com.zenrobex.xenobreach.forced.txt") continue;
+                    if (name == "com.zenrobex.xenobreach.saves.txt" || name == "com.zenrobex.xenobreach.forced.txt" || name == "com.zenrobex.xenobreach.practice.txt") continue;
                     // Names containing ".saves." are kept unless they start with the loot prefix.
                     if (!name.StartsWith("com.zenrobex.xenobreach.loot.") && name.Contains(".saves.")) continue;
                     try
