@@ -68,6 +68,25 @@ public class CameraTests
     }
 
     [Fact]
+    public void WithoutThePhoneTheBridgeGoesQuietAndTheAlertsStayOnScreen()
+    {
+        // This test process never loads the phone's assembly: a game without the phone installed.
+        Plugin.L ??= new BepInEx.Logging.ManualLogSource("test");
+        var was = Console.Out;
+        var log = new StringWriter();
+        Console.SetOut(log);
+        try
+        {
+            Bridge.Notify("CELL", "DIRTY MONEY", "$40", Scan.Red);
+            Bridge.VenueBanner("UNDER INVESTIGATION");
+            Assert.False(Bridge.Text("ZENROBEX", new[] { "hi" }));
+            Assert.False(Bridge.PhoneOpen);
+        }
+        finally { Console.SetOut(was); }
+        Assert.Contains("[bridge] Nivalis Phone not found: alerts show on screen only", log.ToString());
+    }
+
+    [Fact]
     public void ConesShowWithScan2AtCurfewOnEveryArmedCameraInReach()
     {
         // Reach is 1.5 scan ranges: 15 m here, so from cam1 cam2 is out of it, and the other way round.

@@ -66,4 +66,26 @@ public class LoadTests
             BepInEx.Paths.GameRootPath = was;
         }
     }
+
+    [Fact]
+    public void SynthBuildsEveryClipAudibleAtItsLengthAndPlaysThem()
+    {
+        Synth.Init(new UnityEngine.GameObject("runner"));
+        var clips = typeof(Synth).GetFields().Where(f => f.FieldType == typeof(UnityEngine.AudioClip))
+            .Select(f => (UnityEngine.AudioClip)f.GetValue(null)).Concat(Synth.Piano).Concat(Synth.Corrupt).ToList();
+        Assert.Equal(13 + 12 + 4, clips.Count);
+        foreach (var c in clips)
+        {
+            var data = new float[c.samples];
+            c.GetData(data, 0);
+            Assert.InRange(c.length, 0.02f, 2.5f);
+            Assert.True(data.Max(Math.Abs) > 0.1f, c.name + " is silent");
+        }
+        Assert.True(Synth.Key.length < 0.1f && Synth.Granted.length < 1f && Synth.PowerDown.length < 1f);
+        UnityEngine.AudioSource.Played.Clear();
+        Synth.Play(Synth.Granted, 0.6f);
+        var siren = Synth.At(Synth.Siren, UnityEngine.Vector3.zero, 0.6f, 60f, true);
+        Assert.Equal(new[] { "Granted", "Siren" }, UnityEngine.AudioSource.Played);
+        Assert.True(siren.loop && siren.isPlaying && siren.maxDistance == 60f);
+    }
 }
