@@ -52,7 +52,7 @@ namespace Nivalis
 
 namespace Nivalis.Locale
 {
-    // The venue's building: an axis-aligned box of Size centred on its position.
+    // The venue's building: an axis-aligned box of Size standing on its position, centred across it.
     public class VenueArea : MonoBehaviour
     {
         public Venue Venue;
@@ -91,6 +91,6 @@ namespace Nivalis.GhostSystem.CustomerLoop
         public bool IsCrime => restoreTime > TimeOfDayManager.Now;
         public void SetCrime() => restoreTime = TimeOfDayManager.Now + 1440;
         public float DayIncome(int day) => _income.TryGetValue(day, out var c) ? c : 0;
-        public void Sell(int cents) => _income[TimeOfDayManager.GameplayGameDay] = (int)DayIncome(TimeOfDayManager.GameplayGameDay) + cents;
+        public void Sell(int cents) => _income[TimeOfDayManager.GameplayGameDay] = _income.GetValueOrDefault(TimeOfDayManager.GameplayGameDay) + cents;
     }
 }

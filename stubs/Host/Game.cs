@@ -342,7 +342,7 @@ public sealed class Game
         var on = state == "on";
         if (cmd == "carry" && Player is { } p) p.GetComponent<PlayerObjectHolder>().IsHoldingObject = on;
         else if (cmd == "menu" && SingletonLocator.Get<UIManager>() is { } ui) ui.IsPointerRequired = on;
-        else { Say("no player right now"); return; }
+        else { Say(cmd == "carry" ? "no player right now" : "no game menu right now"); return; }
         Frame();
         Say($"{cmd} {state}");
     }

@@ -49,7 +49,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         protected readonly T[] Items;
         protected Il2CppArrayBase(T[] items) { Items = items; }
         public int Length => Items.Length;
-        public T this[int i] { get => Items[i]; set => Items[i] = value; }
+        public T this[int i] => Items[i];
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)Items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => Items.GetEnumerator();
         internal T[] ToManaged() => (T[])Items.Clone();

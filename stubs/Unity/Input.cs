@@ -137,7 +137,7 @@ namespace UnityEngine.InputSystem.Controls
     public class Vector2Control : InputControl
     {
         private Vector2 _set, _now;
-        public virtual void Set(Vector2 v) => _set = v;
+        public void Set(Vector2 v) => _set = v;
         public virtual Vector2 ReadValue() => _now;
         internal override bool Latch() { var was = _now; _now = _set; return _now != was; }
     }
@@ -148,7 +148,6 @@ namespace UnityEngine.InputSystem.Controls
         public ButtonControl down { get; } = new();
         public ButtonControl left { get; } = new();
         public ButtonControl right { get; } = new();
-        public override void Set(Vector2 v) { right.Set(v.x > 0.5f); left.Set(v.x < -0.5f); up.Set(v.y > 0.5f); down.Set(v.y < -0.5f); }
         public override Vector2 ReadValue() => new((right.isPressed ? 1 : 0) - (left.isPressed ? 1 : 0), (up.isPressed ? 1 : 0) - (down.isPressed ? 1 : 0));
     }
 }

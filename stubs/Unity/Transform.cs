@@ -30,7 +30,6 @@ namespace UnityEngine
         }
         public Vector3 lossyScale => _parent is null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public Vector3 forward => rotation * Vector3.forward;
 
         internal Vector3 TransformPoint(Vector3 p)
