@@ -341,6 +341,7 @@ internal static class ComboScreen {
                 // Keyboard or gamepad - either one can press this frame.
                 if (kb != null || Gamepad.current != null) {
                     int d = kb != null ? Pressed(kb) : Pad.Dir();
+                    if (d < 0 && kb == null) d = Pad.Face();   // Y/X/A/B = N/W/S/E, as in Pressed
                     if (d >= 0) {
                         Arrow target = null;
                         // The first live arrow in list order with that direction pops, so any

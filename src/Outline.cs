@@ -172,7 +172,16 @@ internal static class Outline
         if (!Available || rs == null || rs.Length == 0) return false;
         // A set is rebuilt when its root object is gone, as after a scene change.
         if (!_sets.TryGetValue(t.Id, out var set) || set.Root == null)
-        { set = Build(t, rs); _sets[t.Id] = set; }
+        {
+            // Clones that outlived the root go first, so none stays shown out of reach.
+            if (set != null)
+            {
+                foreach (var (rim, _) in set.Rims) if (rim != null) UnityEngine.Object.Destroy(rim.gameObject);
+                foreach (var clone in set.Tints) if (clone != null) UnityEngine.Object.Destroy(clone.gameObject);
+                foreach (var clone in set.Xray) if (clone != null) UnityEngine.Object.Destroy(clone.gameObject);
+            }
+            set = Build(t, rs); _sets[t.Id] = set;
+        }
         // Nothing was cloned, so it reports false just as when outlines are unavailable.
         if (set.Rims.Count == 0 && set.Tints.Count == 0) return false;
 

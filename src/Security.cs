@@ -348,6 +348,8 @@ internal static class Security
             {
                 Mute(t);
                 if (t.Cam.active) t.Cam.SetActive(false);
+                // A camera on a drone: the drone it stopped stays stopped too.
+                if (t.Drone != null && t.Drone.enabled) t.Drone.enabled = false;
                 if (t.Cam.spotlight != null && t.Cam.spotlight.enabled) t.Cam.spotlight.enabled = false;
                 if (_droop.TryGetValue(t.Id, out var rot) && t.Cam.pivotX != null)
                     t.Cam.pivotX.localRotation = rot;

@@ -55,7 +55,7 @@ static class WireScreen
     };
 
     static Tile[,] _tiles;
-    static int _n, _tier, _startRow, _endRow, _payout;
+    static int _n, _tier, _startRow, _endRow, _payout, _walked;
     static float _limit, _left, _phaseAt;
     static float _hexAt;
     static Target _t;
@@ -253,8 +253,10 @@ static class WireScreen
     // Random DFS with a shuffled exit order.
     static bool Walk(int x, int y, List<(int, int)> path, bool[,] seen, int depth)
     {
-        // Depth cap keeps the search bounded.
-        if (depth > _n * _n) return false;
+        // A cap on the cells tried keeps the search bounded: a walk that has sealed the exit away
+        // gives up, and Generate draws another board.
+        if (depth == 0) _walked = 0;
+        if (++_walked > 8 * _n * _n) return false;
 
         seen[x, y] = true;
         path.Add((x, y));
@@ -469,11 +471,12 @@ static class WireScreen
             var leadT = Mathf.Max(6f, cs * 0.16f);
             var lead = UiKit.Img(_main, "Lead", accent * 0.8f);
             // On the left, the bar spans from the socket's right side to 2 px past the board's
-            // left edge. With portX 16 it is 32 px wide, running from 30 to 62.
+            // left edge. With portX 16 it is 32 px wide, running from 30 to 62. On the right it
+            // mirrors that: with portX 522 it runs from 498 to the socket's left side at 518.
             if (left)
                 UiKit.PlaceTL(lead.rectTransform, portX + 14, py - leadH, (GridX - portX - 14) + 2, leadT);
             else
-                UiKit.PlaceTL(lead.rectTransform, portX - 6, py - leadH, 10, leadT);
+                UiKit.PlaceTL(lead.rectTransform, GridX + Grid - 2, py - leadH, portX - GridX - Grid - 2, leadT);
 
             // Port shell / socket body.
             var shell = UiKit.Img(_main, "PortShell", new Color(0, 0, 0, 0.8f));

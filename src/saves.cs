@@ -115,7 +115,10 @@ namespace XenoBreach
             if (string.IsNullOrEmpty(name)) return;
             // Load uses the same key form, so "slot1.sav" and "slot1" share one record.
             name = Path.GetFileNameWithoutExtension(name);
-            Recs[name] = Capture();
+            // Removed, then copied in order, so a slot saved again moves to the end and the file's
+            // trim to 60 lines keeps it.
+            Recs.Remove(name);
+            _recs = new Dictionary<string, Rec>(Recs) { [name] = Capture() };
             Write();
             Current = name;
             Plugin.L.LogInfo($"[saves] stored state with save '{name}' (cases '{Recs[name].Cases}')");

@@ -167,6 +167,32 @@ public class CameraTests
         Assert.DoesNotContain("[key] burned", nextDay);
     }
 
+    [Fact]
+    public void ABreachedDroneCameraKeepsItsDroneStoppedWhenTheGameSwitchesItBackOn()
+    {
+        Plugin.L ??= new BepInEx.Logging.ManualLogSource("test");
+        Security.Reset();
+        var drone = new UnityEngine.GameObject("drone").AddComponent<Nivalis.SecurityDrone>();
+        var cam = new UnityEngine.GameObject("cam").AddComponent<Nivalis.SecurityCamera>();
+        cam.transform.SetParent(drone.transform, false);
+        cam.GUID = "dronecam";
+        try
+        {
+            Security.Tick();
+            Security.Breach(Security.Targets.Single(t => t.Kind == Kind.Parented), false);
+            for (var i = 0; i < 60; i++) { UnityEngine.Engine.Step(0.05f); Security.LateTick(); }
+            drone.enabled = true;
+            Security.LateTick();
+            Assert.False(drone.enabled);
+        }
+        finally
+        {
+            Security.Reset();
+            UnityEngine.Object.Destroy(drone.gameObject);
+            UnityEngine.Engine.Step(0f);
+        }
+    }
+
     private static float Awareness(Play g) => float.Parse(Regex.Match(g.Do("world"), @"awareness ([\d.]+)").Groups[1].Value);
 
     /// <summary>

@@ -58,6 +58,19 @@ public class LootTests
     }
 
     [Fact]
+    public void WiringGivesUpAWalkThatHasSealedTheExitAway()
+    {
+        // A 7x7 board whose walk has already boxed the exit cell in: no route is left to it.
+        const System.Reflection.BindingFlags Own = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+        typeof(WireScreen).GetField("_n", Own).SetValue(null, 7);
+        typeof(WireScreen).GetField("_endRow", Own).SetValue(null, 3);
+        var seen = new bool[7, 7];
+        seen[6, 2] = seen[5, 3] = seen[6, 4] = true;
+        var walk = Task.Run(() => typeof(WireScreen).GetMethod("Walk", Own).Invoke(null, new object[] { 0, 3, new List<(int, int)>(), seen, 0 }));
+        Assert.True(walk.Wait(TimeSpan.FromSeconds(10)) && !(bool)walk.Result);
+    }
+
+    [Fact]
     public void SkimPaysDirtyUpToTheDailyCapAndASpareKeyLoses()
     {
         using var g = new Play("[People Hack]\nDailyCap = 10\n");
