@@ -34,7 +34,6 @@ internal static class AccessKey
     public static string Buy()
     {
         if (!Burned) return "NO|Your key works fine.";
-        const float toCash = 100f;
         // Inventory money is kept in hundredths, so a $200 key takes 20000, and the shortfall
         // message divides back to dollars.
         int cost = Due * 100;
@@ -43,7 +42,7 @@ internal static class AccessKey
         {
             var inv = SingletonLocator.Get<Nivalis.PlayerManager>().LocalPlayer.Inventory;
             before = inv.Money;
-            if (before < cost) return $"NO|A new key is ${Due:N0}. You have ${before/ (int)toCash:N0}.";
+            if (before < cost) return $"NO|A new key is ${Due:N0}. You have ${before / 100:N0}.";
             inv.ChangeMoneyWithoutReceipt(-cost);
             // A second removal is tried only when the first changed nothing. The key stays burned
             // unless the balance actually dropped.

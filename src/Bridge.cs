@@ -165,8 +165,7 @@ internal static class Bridge
                     _nextHolder = Time.unscaledTime + 2f;
                     // Under IL2CPP the lookup returns a base Object, so it is cast to the holder
                     // type.
-                    _holder = ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)
-                        UnityEngine.Object.FindObjectOfType(Il2CppInterop.Runtime.Il2CppType.Of<PlayerObjectHolder>()))?.TryCast<PlayerObjectHolder>();
+                    _holder = UnityEngine.Object.FindObjectOfType(Il2CppInterop.Runtime.Il2CppType.Of<PlayerObjectHolder>())?.TryCast<PlayerObjectHolder>();
                 }
                 return _holder != null && _holder.IsHoldingObject;
             }

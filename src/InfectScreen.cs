@@ -112,7 +112,7 @@ namespace XenoBreach
             if (_root != null || Scan.Root == null) return;
             _t = t;
             // Clamped to 0..3 because every tier table has four entries.
-            _tier = Mathf.Clamp((int)Rarity.RarityOf(t), 0, 3);
+            _tier = Mathf.Clamp(Rarity.RarityOf(t), 0, 3);
             _target = TierTarget[_tier];
             _limit = _left = TierTime[_tier];
             try

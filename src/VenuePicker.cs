@@ -118,7 +118,7 @@ namespace XenoBreach
             var kb = Keyboard.current;
             if (kb != null)
                 for (int i = 0; i < Math.Min(9, _opts.Count); i++)
-                    if (kb[(Key)((int)Key.Digit1 + i)].wasPressedThisFrame || kb[(Key)((int)Key.Numpad1 + i)].wasPressedThisFrame)
+                    if (kb[Key.Digit1 + i].wasPressedThisFrame || kb[Key.Numpad1 + i].wasPressedThisFrame)
                     { Choose(i); return; }
         }
 

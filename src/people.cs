@@ -149,7 +149,7 @@ internal static class People
 
     public static int LowBound(Target t) => Rarity.LowCash(t);
     public static int HighBound(Target t) => Rarity.HighCash(t);
-    public static int Roll(Target t) => (int)Rarity.Carrying(t);
+    public static int Roll(Target t) => Rarity.Carrying(t);
 
     /// The target looks back: a colour glitch, sparks off them, and the amount skimmed
     /// popping up floating over them before it moves to your balance.
