@@ -92,7 +92,7 @@ internal static class ComboScreen {
         UiKit.PlaceTL(UiKit.Img(_main, "Rule", new Color(G.r, G.g, G.b, 0.5f)).rectTransform, 0f, 46f, W, 1f);
         UiKit.PlaceTL(UiKit.Img(_main, "Accent", rc).rectTransform, 0f, 46f, 160f, 3f);   // the wallet's rarity colour
         var accentG = UiKit.Img(_main, "AccentGlow", new Color(rc.r, rc.g, rc.b, 0.35f)); accentG.sprite = Effects.Soft;
-        UiKit.PlaceTL(accentG.rectTransform, -20f, ArenaX, 200f, 26f);
+        UiKit.PlaceTL(accentG.rectTransform, -20f, 34f, 200f, 26f);
         _hexTxt = Txt(_main, "", 10f, Effects.GDim, TextAlignmentOptions.TopLeft);
         UiKit.PlaceTL(_hexTxt.rectTransform, 24f, 54f, 612f, 14f);
         var sub = Txt(_main, $"{_t.Group}  ·  EST. TAKE ${People.LowBound(_t)}-{People.HighBound(_t)}  ·  POP EVERY ARROW, ANY ORDER", 11f, Effects.GMid, TextAlignmentOptions.MidlineLeft);

@@ -429,7 +429,7 @@ namespace XenoBreach
             UiKit.PlaceTL(UiKit.Img(_main, "Rule", new Color(G.r, G.g, G.b, 0.5f)).rectTransform, 0, 46, W, 1);
             UiKit.PlaceTL(UiKit.Img(_main, "Accent", pill).rectTransform, 0, 46, 160, 3);
             // brief + objective
-            _hexTxt = Txt(_main, "", 10f, Effects.GDim, TextAlignmentOptions.TopLeft); UiKit.PlaceTL(_hexTxt.rectTransform, 24, 54, 512, Cell);
+            _hexTxt = Txt(_main, "", 10f, Effects.GDim, TextAlignmentOptions.TopLeft); UiKit.PlaceTL(_hexTxt.rectTransform, 24, 54, 512, 14);
             var ob = Txt(_main, $"CORRUPT {_target}% OF THE FEED", 20f, G, TextAlignmentOptions.TopLeft); UiKit.PlaceTL(ob.rectTransform, 28, 74, 504, 26); ob.characterSpacing = 3;
             var br = Txt(_main, $"LEAVE THE INFECTION TO DRAW  ·  CLOSE THE LOOP TO CORRUPT  ·  DON'T LET THE ANTIVIRUS TOUCH YOUR TRAIL", 10f, Effects.GMid, TextAlignmentOptions.TopLeft); UiKit.PlaceTL(br.rectTransform, 28, 100, 504, 28); br.enableWordWrapping = true;
             // meters
@@ -578,7 +578,7 @@ namespace XenoBreach
                 float ph = Mathf.Repeat(t * 1.6f, 1f);
                 s.Ring.rectTransform.sizeDelta = Vector2.one * Cell * (1.2f + 1.6f * ph);
                 s.Ring.color = new Color(Sweep.r, Sweep.g, Sweep.b, 0.55f * (1 - ph));
-                s.Glow.color = new Color(Sweep.r, Sweep.g, Sweep.b, 0.35f + 0.2f * Mathf.Sin(t * Cell));
+                s.Glow.color = new Color(Sweep.r, Sweep.g, Sweep.b, 0.35f + 0.2f * Mathf.Sin(t * 14f));
             }
             // Loop-close bursts: grow and fade the soft puff for its short life.
             for (int bi = _bursts.Count - 1; bi >= 0; bi--)

@@ -418,7 +418,7 @@ static class WireScreen
         fr.anchorMin = new Vector2(0, 0); fr.anchorMax = new Vector2(1, 1);
         fr.offsetMin = new Vector2(1, 1); fr.offsetMax = new Vector2(-1, -1);
         _timeTxt = Txt(_main, "", 13, G, TextAlignmentOptions.MidlineRight);
-        UiKit.PlaceTL(_timeTxt.rectTransform, 28f + Grid + 4f, 126, GridX, 22);
+        UiKit.PlaceTL(_timeTxt.rectTransform, 28f + Grid + 4f, 126, 60, 22);
 
         // ---------------------------------------------------------
         // The circuit board itself

@@ -169,7 +169,7 @@ internal static class People
 
         try
         {
-            fx.Pop = UiKit.Text(Scan.Root, $"-${amount}", 34f, new Color(0.28f, 1f, 0.45f), TextAlignmentOptions.Center);
+            fx.Pop = UiKit.Text(Scan.Root, $"-${amount}", 34f, Effects.GreenColor, TextAlignmentOptions.Center);
             // With both anchors at zero, anchoredPosition counts from the bottom-left, as screen
             // coordinates do.
             var rt = fx.Pop.rectTransform; rt.anchorMin = rt.anchorMax = Vector2.zero; rt.sizeDelta = new Vector2(300, 50);
@@ -325,9 +325,9 @@ internal static class People
         }
     }
 
-    static readonly UnityEngine.Color[] Glitch = {
-        new UnityEngine.Color(0.28f, 1f, 0.45f), UnityEngine.Color.white, new UnityEngine.Color(1f, 0.25f, 0.8f),
-        new UnityEngine.Color(0.2f, 0.85f, 1f), new UnityEngine.Color(1f, 0.85f, 0.2f) };
+    static readonly Color[] Glitch = {
+        Effects.GreenColor, Color.white, new Color(1f, 0.25f, 0.8f),
+        new Color(0.2f, 0.85f, 1f), new Color(1f, 0.85f, 0.2f) };
 
     class HitEffect
     {
