@@ -24,8 +24,8 @@ internal static class ComboScreen {
     static readonly int[] TierLen = { 8, 9, 10, 12 };
     static readonly float[] TierTime = { 0f, 0.3f, 0.6f, 1f };   // wallet size -> more time
     static readonly float[] TierSpeed = { 1f, 1.1f, 1.22f, 1.38f }; // ...and more pace-work, so time never hands them the rare wallets
-    static int _tier, Len = 8;
-    const float SearchBonus = 1f;     // one flat extra second on every clock
+    static int _tier, _len = 8;
+    const float FlatSecond = 1f;     // one flat extra second on every clock
     static RectTransform _holder, _root, _main, _boot, _arena;
     static TextMeshProUGUI _count, _status, _bootText, _cash, _timeTxt, _leftTxt, _hexTxt;
     static Image _timer, _flash, _arenaFrame, _arenaGlow;
@@ -45,7 +45,7 @@ internal static class ComboScreen {
     /// The clock is the config seconds plus the tier bonus, the flat second and one more with ppl1,
     /// never below 1 s. With 6 config seconds at tier 3 and ppl1, that is 6 + 1 + 1 + 1 = 9 s.
     /// </summary>
-    static float TimeLimit => Mathf.Max(1f, Plugin.ComboSeconds.Value + TierTime[_tier] + SearchBonus + (Shop.Has("ppl1") ? 1f : 0f));
+    static float TimeLimit => Mathf.Max(1f, Plugin.ComboSeconds.Value + TierTime[_tier] + FlatSecond + (Shop.Has("ppl1") ? 1f : 0f));
     public static bool IsOpen => _holder != null;
 
     public static void Open(Target t) {
@@ -56,7 +56,7 @@ internal static class ComboScreen {
         if (!Practice.IsPracticeTarget(t)) Loot.Use(t);   // the one shot is spent the moment the phone opens, win or lose
         // Clamped so the tier always indexes the four-entry tier tables.
         _tier = Mathf.Clamp(Rarity.RarityOf(t), 0, 3);
-        Len = TierLen[_tier];
+        _len = TierLen[_tier];
         // The class is static and reused, so every per-skim field must be reset here.
         _arrows.Clear(); _bursts.Clear(); _popped = 0; _forgiven = false;
         try {
@@ -69,7 +69,7 @@ internal static class ComboScreen {
         Bridge.Block(true, true);
         SetPhase(Phase.Boot);
         Synth.Play(Synth.Glitch, 0.6f);
-        Plugin.L.LogInfo($"[people] skim on {t.Who} ({Len} arrows)");
+        Plugin.L.LogInfo($"[people] skim on {t.Who} ({_len} arrows)");
     }
 
     static TextMeshProUGUI Txt(Transform p, string s, float size, Color c, TextAlignmentOptions a = TextAlignmentOptions.Center)
@@ -129,7 +129,7 @@ internal static class ComboScreen {
         // Base speed in arena px per second. At tier 3 it is 105 × 1.38 ≈ 145, or about 109 with
         // ppl4.
         float speed = 105f * TierSpeed[_tier] * (Shop.Has("ppl4") ? 0.75f : 1f);
-        for (int i = 0; i < Len; i++) {
+        for (int i = 0; i < _len; i++) {
             // Dir 0–3 is up/left/down/right, matching W/A/S/D. Every TierLen is at least 8, so the
             // first four arrows always cover all four keys. Col only picks the idle colour.
             var a = new Arrow { Dir = (i < 4) ? i : Random.Range(0, 4), Col = Random.Range(0, 5) };   // first pass covers N/W/S/E once so every key is in play
@@ -270,7 +270,7 @@ internal static class ComboScreen {
             o.rectTransform.sizeDelta = Vector2.one * Tok * (1f + 2.2f * k);
             o.color = new Color(c.r, c.g, c.b, 0.7f * (1f - k));
         }
-        _leftTxt.text = $"<color={Effects.Hex(Effects.OlympicColor(_popped))}>{_popped}</color> / {Len} POPPED";
+        _leftTxt.text = $"<color={Effects.Hex(Effects.OlympicColor(_popped))}>{_popped}</color> / {_len} POPPED";
         // On victory the frame cycles colour too.
         var cy = _phase == Phase.Won ? Effects.OlyCycle(now * 3f) : G;
         _arenaFrame.color = new Color(cy.r, cy.g, cy.b, 0.55f);
@@ -290,7 +290,7 @@ internal static class ComboScreen {
         _bursts.Add((burst, Time.unscaledTime, c));
         _popped++;
         // Every arrow but the last rings the ladder at its own rung.
-        if (_popped < Len) Synth.Play(Synth.Piano[Mathf.Min(_popped - 1, Synth.Piano.Length - 1)], 0.9f);
+        if (_popped < _len) Synth.Play(Synth.Piano[Mathf.Min(_popped - 1, Synth.Piano.Length - 1)], 0.9f);
         _flash.color = new Color(c.r, c.g, c.b, 0.08f);
     }
 
@@ -350,7 +350,7 @@ internal static class ComboScreen {
                         if (target != null) {
                             Pop(target);
                             // The payout is rolled once, on the pop that clears the field.
-                            if (_popped >= Len) {
+                            if (_popped >= _len) {
                                 _payout = Loot.Roll(_t);
                                 _status.text = "WALLET OPEN  -  TRANSFERRING"; _status.color = G;
                                 _flash.color = new Color(1f, 1f, 1f, 0.25f);

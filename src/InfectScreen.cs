@@ -32,7 +32,7 @@ namespace XenoBreach
         private static RawImage _boardImg;
         private static Texture2D _tex;
         /// <summary>
-        /// One texel per cell. Index dy * N + x, so row 0 is the texture's bottom row, which
+        /// One texel per cell. Index y * N + x, so row 0 is the texture's bottom row, which
         /// matches Pos, where row 0 is the bottom of the board.
         /// </summary>
         private static readonly Color32[] _px = new Color32[N * N];
@@ -423,7 +423,7 @@ namespace XenoBreach
             _main = UiKit.Rect("Main", _root); UiKit.Stretch(_main, 0, 0, 0, 0);
             // header
             UiKit.PlaceTL(UiKit.Img(_main, "HeadBar", new Color(G.r, G.g, G.b, 0.08f)).rectTransform, 0, 0, W, 46);
-            var reg = Txt(_main, "XENO  //  PLANT VIRUS", 17f, G, TextAlignmentOptions.Left); UiKit.PlaceTL(reg.rectTransform, 24, 0, 300, 46); reg.characterSpacing = 3;
+            var head = Txt(_main, "XENO  //  PLANT VIRUS", 17f, G, TextAlignmentOptions.Left); UiKit.PlaceTL(head.rectTransform, 24, 0, 300, 46); head.characterSpacing = 3;
             var pill = Rarity.Colors[_tier];
             UiKit.PlaceTL(Txt(_main, $"{(_t.IsDrone ? "DRONE" : "CAMERA")}  {_t.Label}  ·  <color={Effects.Hex(pill)}>{Rarity.CamNames[_tier]}</color>", 13f, Effects.GMid, TextAlignmentOptions.Right).rectTransform, 216, 0, 320, 46);
             UiKit.PlaceTL(UiKit.Img(_main, "Rule", new Color(G.r, G.g, G.b, 0.5f)).rectTransform, 0, 46, W, 1);
@@ -455,11 +455,11 @@ namespace XenoBreach
             // middles.
             _frame = UiKit.Img(_main, "Frame", new Color(G.r, G.g, G.b, 0.6f)); UiKit.PlaceTL(_frame.rectTransform, 53, 165, 454, 454);
             // L-shaped corner brackets, placed 8 px outside the frame's corners.
-            foreach (var (bx2, by2) in new[] { (0, 0), (1, 0), (0, 1), (1, 1) })
+            foreach (var (cx, cy) in new[] { (0, 0), (1, 0), (0, 1), (1, 1) })
             {
-                float x = 45 + bx2 * 454, y = 157 + by2 * 454;
-                UiKit.PlaceTL(UiKit.Img(_main, "Brk", G).rectTransform, x, y + (by2 == 0 ? 0 : 14), 16, 2);
-                UiKit.PlaceTL(UiKit.Img(_main, "Brk", G).rectTransform, x + (bx2 == 0 ? 0 : 14), y, 2, 16);
+                float x = 45 + cx * 454, y = 157 + cy * 454;
+                UiKit.PlaceTL(UiKit.Img(_main, "Brk", G).rectTransform, x, y + (cy == 0 ? 0 : 14), 16, 2);
+                UiKit.PlaceTL(UiKit.Img(_main, "Brk", G).rectTransform, x + (cx == 0 ? 0 : 14), y, 2, 16);
             }
             // live grid - one texel per cell in a single RawImage, so
             // infection lands cell by cell as a flat recolour.
@@ -502,7 +502,7 @@ namespace XenoBreach
             _headGlow.rectTransform.sizeDelta = Vector2.one * Cell * 3.5f;
             _head = UiKit.Img(_main, "Worm", Color.white); _head.sprite = Effects.Disc;
             _head.rectTransform.sizeDelta = Vector2.one * Cell * 1.3f;
-            foreach (var im in new[] { _headGlow, _head }) { var rt2 = im.rectTransform; rt2.anchorMin = rt2.anchorMax = new Vector2(0, 1); rt2.pivot = new Vector2(0.5f, 0.5f); }
+            foreach (var im in new[] { _headGlow, _head }) { var rt = im.rectTransform; rt.anchorMin = rt.anchorMax = new Vector2(0, 1); rt.pivot = new Vector2(0.5f, 0.5f); }
             _status = Txt(_main, "", 15f, G); UiKit.PlaceTL(_status.rectTransform, 0, H - 128, W, 24); _status.characterSpacing = 2;
             UiKit.PlaceTL(Txt(_main, (Pad.Using ? "HOLD D-PAD / LEFT STICK TO MOVE" : "HOLD ARROWS / WASD TO MOVE") + "  ·  ONE TRY  ·  NO WAY OUT", 11f, Effects.GMid).rectTransform, 0, H - 40, W, 18);
             _main.gameObject.SetActive(false);
@@ -523,22 +523,22 @@ namespace XenoBreach
         private static void Render()
         {
             float t = Time.unscaledTime;
-            for (int dy = 0; dy < N; dy++) for (int x = 0; x < N; x++)
+            for (int y = 0; y < N; y++) for (int x = 0; x < N; x++)
             {
-                byte v = _g[x, dy];
+                byte v = _g[x, y];
                 Color32 c;
                 // The trail pulses between 10% and 60% toward white in the current loop colour.
                 if (v == 2) { c = Color.Lerp(Effects.OlympicColor(_loop), Color.white, 0.35f + 0.25f * Mathf.Sin(t * 12)); }
                 else if (v == 1)
                 {
-                    float n = Mathf.PerlinNoise(x * 0.35f + t * 0.4f, dy * 0.35f - t * 0.3f);
+                    float n = Mathf.PerlinNoise(x * 0.35f + t * 0.4f, y * 0.35f - t * 0.3f);
                     // Freshly taken cells start 55% toward white and settle over 0.6 s.
-                    float flash = Mathf.Clamp01(1f - (t - _fresh[x, dy]) / 0.6f);
+                    float flash = Mathf.Clamp01(1f - (t - _fresh[x, y]) / 0.6f);
                     // Victory: the whole feed cycles colour.
-                    Color cycC = _phase == Phase.Won ? Effects.OlyCycle(t * 3f + (x + dy) * 0.12f) : Effects.OlympicColor(_ci[x, dy]);
+                    Color cycC = _phase == Phase.Won ? Effects.OlyCycle(t * 3f + (x + y) * 0.12f) : Effects.OlympicColor(_ci[x, y]);
                     // Border cells are never edge-lit. The bounds test also keeps the neighbour
                     // reads in range.
-                    bool edge = x > 0 && dy > 0 && x < N - 1 && dy < N - 1 && (_g[x - 1, dy] != 1 || _g[x + 1, dy] != 1 || _g[x, dy - 1] != 1 || _g[x, dy + 1] != 1 || _ci[x - 1, dy] != _ci[x, dy] || _ci[x + 1, dy] != _ci[x, dy] || _ci[x, dy - 1] != _ci[x, dy] || _ci[x, dy + 1] != _ci[x, dy]);
+                    bool edge = x > 0 && y > 0 && x < N - 1 && y < N - 1 && (_g[x - 1, y] != 1 || _g[x + 1, y] != 1 || _g[x, y - 1] != 1 || _g[x, y + 1] != 1 || _ci[x - 1, y] != _ci[x, y] || _ci[x + 1, y] != _ci[x, y] || _ci[x, y - 1] != _ci[x, y] || _ci[x, y + 1] != _ci[x, y]);
                     // Loop boundaries glow brighter.
                     float pulse = _phase == Phase.Won ? 0.85f : (edge ? 0.95f : 0.5f + 0.18f * n);
                     Color col = Color.Lerp(cycC * pulse, Color.Lerp(cycC, Color.white, 0.55f), flash);
@@ -546,11 +546,11 @@ namespace XenoBreach
                 }
                 else
                 {
-                    bool dark = ((x + dy) & 1) == 0;
+                    bool dark = ((x + y) & 1) == 0;
                     c = dark ? CleanA : CleanB;
                 }
                 // Alpha always stays opaque.
-                _px[dy * N + x] = c;
+                _px[y * N + x] = c;
             }
             _tex.SetPixels32(_px);
             _tex.Apply(false);
@@ -603,8 +603,8 @@ namespace XenoBreach
             // Kept just above zero so the fill's anchors never collapse to the left edge.
             _timeFill.rectTransform.anchorMax = new Vector2(Mathf.Max(0.001f, fr), 1);
             // The timer turns warning-coloured at 15 s and bad-coloured at 8 s.
-            Color tc2 = _left <= 8f ? Effects.Bad : _left <= 15f ? Effects.Warn : G;
-            _timeFill.color = tc2; _timeTxt.color = tc2;
+            Color tc = _left <= 8f ? Effects.Bad : _left <= 15f ? Effects.Warn : G;
+            _timeFill.color = tc; _timeTxt.color = tc;
             _timeTxt.text = $"TRACE {_left:0.0}s";
         }
 

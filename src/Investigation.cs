@@ -32,7 +32,7 @@ internal static class Investigation
     private static readonly HashSet<string> _crimeSet = new();
     private static readonly Dictionary<string, (int day, float revenue)> _seenIncome = new();
     private static readonly Dictionary<IntPtr, VenueArea> _areasOn = new();
-    private static readonly List<(Light r, Light b, AudioSource snd, GameObject root)> _sirens = new();
+    private static readonly List<(Light red, Light blue, AudioSource snd, GameObject root)> _sirens = new();
     private static List<VenueArea> _areas = new();
     private static float _nextAreas;
     private static int _sleptAt = -1;
@@ -283,8 +283,8 @@ internal static class Investigation
     {
         int day = 0; try { day = TimeOfDayManager.GameplayGameDay; } catch { }
         // Entries whose area Unity has destroyed compare equal to null and are dropped.
-        var ded = _areasOn.Where(kv => kv.Value == null).Select(kv => kv.Key).ToList();
-        foreach (var d in ded) _areasOn.Remove(d);
+        var gone = _areasOn.Where(kv => kv.Value == null).Select(kv => kv.Key).ToList();
+        foreach (var d in gone) _areasOn.Remove(d);
 
         var active = _cases.Where(c => c.Active).Select(c => c.Venue).ToHashSet();
         foreach (var (venue, ar, key) in MyVenues())
@@ -482,7 +482,7 @@ internal static class Investigation
             root.transform.position = area.transform.position;
 
             // one entrance per door
-            var entries = new List<(Vector3 center, Vector3 normal, float len, float floorY)>();
+            var entries = new List<(Vector3 center, Vector3 along, float len, float floorY)>();
             try
             {
                 var doors = area.doors;
@@ -509,9 +509,9 @@ internal static class Investigation
                     // This is the door's extent along the wall, clamped to 1.2–4.5, plus 0.6, and
                     // it is used as the strip length. For example, a 2-wide door facing z gives 2
                     // + 0.6 = 2.6.
-                    var halfW = Mathf.Clamp(Mathf.Abs(b.size.x * along.x) + Mathf.Abs(b.size.z * along.z), 1.2f, 4.5f) + 0.6f;
+                    var len = Mathf.Clamp(Mathf.Abs(b.size.x * along.x) + Mathf.Abs(b.size.z * along.z), 1.2f, 4.5f) + 0.6f;
                     // The tape sits 0.45 out from the door, on the side away from the area center.
-                    entries.Add((b.center + fwd * 0.45f, along, halfW, b.min.y));
+                    entries.Add((b.center + fwd * 0.45f, along, len, b.min.y));
                 }
             }
             catch { }
@@ -519,23 +519,23 @@ internal static class Investigation
             if (entries.Count == 0) entries.Add((area.transform.position, Vector3.right, 3f, area.transform.position.y));
 
             bool first = true;
-            foreach (var (center, normal, halfW, floorY) in entries)
+            foreach (var (center, along, len, floorY) in entries)
             {
                 // measured up from the floor under the door
                 var c = new Vector3(center.x, floorY, center.z);
                 try
                 {
                     // The two strips at 1.15 and 0.8 above the floor tilt opposite ways.
-                    Strip(root.transform, c + Vector3.up * 1.15f, normal, halfW, 2.5f);
-                    Strip(root.transform, c + Vector3.up * 0.8f, normal, halfW, -2f);
+                    Strip(root.transform, c + Vector3.up * 1.15f, along, len, 2.5f);
+                    Strip(root.transform, c + Vector3.up * 0.8f, along, len, -2f);
                 }
                 catch (Exception ex) { Plugin.L.LogWarning($"Tape: {ex.Message}"); }
 
-                var perp = Vector3.Cross(normal, Vector3.up).normalized;
+                var perp = Vector3.Cross(along, Vector3.up).normalized;
                 // Beacons sit 2.6 up, spread along the wall by 40% of the length and 0.8 out from
                 // it.
-                var red = Beacon(new Color(1f, 0.1f, 0.1f), c + Vector3.up * 2.6f + normal * (halfW * 0.4f) + perp * 0.8f);
-                var blue = Beacon(new Color(0.15f, 0.35f, 1f), c + Vector3.up * 2.6f - normal * (halfW * 0.4f) + perp * 0.8f);
+                var red = Beacon(new Color(1f, 0.1f, 0.1f), c + Vector3.up * 2.6f + along * (len * 0.4f) + perp * 0.8f);
+                var blue = Beacon(new Color(0.15f, 0.35f, 1f), c + Vector3.up * 2.6f - along * (len * 0.4f) + perp * 0.8f);
 
                 AudioSource snd = null;
                 // Only one siren sound plays per area, at the first entrance.
@@ -622,26 +622,26 @@ internal static class Investigation
         bool haveLocal = false; try { haveLocal = SingletonLocator.Get<PlayerManager>()?.LocalPlayer != null; } catch { }
         if (!haveLocal) return;
 
-        bool lock_ = Sleeping;
+        bool sleepLock = Sleeping;
         int now = Now();
-        if (lock_ != _sleeping) Plugin.L.LogInfo($"[investigation] sleep lock {(lock_ ? "on" : "off")} at {now / 1440}:{(now % 1440) / 60:00}:{now % 60:00}");
+        if (sleepLock != _sleeping) Plugin.L.LogInfo($"[investigation] sleep lock {(sleepLock ? "on" : "off")} at {now / 1440}:{(now % 1440) / 60:00}:{now % 60:00}");
         // On the rising edge of the lock, the sleep time is recorded and the raid ends.
-        if (lock_ && !_sleeping) { _sleptAt = now; OnSleep(); _slept = true; }
+        if (sleepLock && !_sleeping) { _sleptAt = now; OnSleep(); _slept = true; }
         // The sleep lock doesn't always lift, but every sleep jumps the clock
         // by several hours. So waking up is also the clock jumping all at once
         // with no lock in it.
-        if (!lock_ && _sleeping && now - _sleptAt >= 120) { OnWake(); _woke = true; }
-        _sleeping = lock_;
+        if (!sleepLock && _sleeping && now - _sleptAt >= 120) { OnWake(); _woke = true; }
+        _sleeping = sleepLock;
         // This is the fallback for a sleep the lock never showed. A jump of 180 min or more
         // between ticks, with no load pending and no lock, counts as a night. The _slept and _woke
         // flags stop it from ending or starting a raid twice for one sleep.
-        if (_lastNow >= 0 && Saves.PendingLoad == null && now - _lastNow >= 180 && !lock_)
+        if (_lastNow >= 0 && Saves.PendingLoad == null && now - _lastNow >= 180 && !sleepLock)
         {
             Plugin.L.LogInfo($"[investigation] clock jumped {now - _lastNow} min: treating it as a night's sleep");
             if (!_slept) OnSleep();
             if (!_woke) OnWake();
         }
-        if (!lock_) { _slept = false; _woke = false; }
+        if (!sleepLock) { _slept = false; _woke = false; }
         // While a load is pending, _lastNow is -1, so the loaded clock is never read as a jump.
         _lastNow = Saves.PendingLoad == null ? now : -1;
         try { ReopenFreed(_cases.Where(c => c.Active).Select(c => c.Venue).ToHashSet()); } catch { }
@@ -673,8 +673,8 @@ internal static class Investigation
             var s = _sirens[i];
             // Roots destroyed outside StopVisuals are pruned here.
             if (s.root == null) { _sirens.RemoveAt(i); continue; }
-            if (s.r != null) s.r.intensity = a ? 4f * pulse : 0f;
-            if (s.b != null) s.b.intensity = a ? 0f : 4f * pulse;
+            if (s.red != null) s.red.intensity = a ? 4f * pulse : 0f;
+            if (s.blue != null) s.blue.intensity = a ? 0f : 4f * pulse;
         }
     }
 

@@ -100,23 +100,23 @@ namespace XenoBreach
         {
             var range = CamCash[RarityOf(t)];
             // Unity's int Random.Range excludes its max, so the +1 makes Hi payable.
-            return range.Hi > 0 ? UnityEngine.Random.Range(range.Item1, range.Item2 + 1) : 0;
+            return range.Hi > 0 ? UnityEngine.Random.Range(range.Lo, range.Hi + 1) : 0;
         }
 
         public static string CamRange(Target t)
         {
             var range = CamCash[RarityOf(t)];
-            return range.Hi > 0 ? $"FOOTAGE ${range.Item1}-{range.Item2}" : "NO RESALE";
+            return range.Hi > 0 ? $"FOOTAGE ${range.Lo}-{range.Hi}" : "NO RESALE";
         }
 
         public static int LowCash(Target t)
         {
-            int v = (t.IsPerson ? PeopleCash : VendCash)[RarityOf(t)].Item1;
+            int v = (t.IsPerson ? PeopleCash : VendCash)[RarityOf(t)].Lo;
             return Boost(t, v);
         }
         public static int HighCash(Target t)
         {
-            int v = (t.IsPerson ? PeopleCash : VendCash)[RarityOf(t)].Item2;
+            int v = (t.IsPerson ? PeopleCash : VendCash)[RarityOf(t)].Hi;
             return Boost(t, v);
         }
 

@@ -122,14 +122,14 @@ namespace XenoBreach
             try { Scan.Tick(); } catch (Exception e) { Warn("scan", e); }
         }
 
-        private static string _warnedS;
+        private static string _lastWarning;
         private static void Warn(string where, Exception e)
         {
             // Only consecutive repeats of the same place and message are suppressed. The full
             // exception is logged once.
             string msg = $"{where}{e.Message}";
-            if (msg == _warnedS) return;
-            _warnedS = msg;
+            if (msg == _lastWarning) return;
+            _lastWarning = msg;
             Plugin.L.LogWarning($"Nivalis Hacks {where}: {e}");
         }
     }

@@ -61,13 +61,13 @@ internal static class ScanHud
     {
         // The returned image is the inner dark plate, and callers parent their content to it. The
         // green box behind it is 2px larger, so it shows as a 1px border on every side.
-        var edge = Box(Box(p, "PlateEdge", new Color(G.r, G.g, G.b, 0.55f), anchor, pos,
+        var plate = Box(Box(p, "PlateEdge", new Color(G.r, G.g, G.b, 0.55f), anchor, pos,
             size + new Vector2(2f, 2f), pivot).transform,
             "Plate", new Color(0.005f, 0.03f, 0.015f, 0.78f), new Vector2(.5f, .5f), Vector2.zero, size);
         // The accent is pinned to the plate's top-left corner, a quarter of the plate's width and
         // 3px tall.
-        Box(edge.transform, "Accent", G, new Vector2(0f, 1f), Vector2.zero, new Vector2(size.x * 0.25f, 3f), new Vector2(0f, 1f));
-        return edge;
+        Box(plate.transform, "Accent", G, new Vector2(0f, 1f), Vector2.zero, new Vector2(size.x * 0.25f, 3f), new Vector2(0f, 1f));
+        return plate;
     }
 
     public static void Build(RectTransform layer)
@@ -96,9 +96,9 @@ internal static class ScanHud
 
         // ---------------- TITLE ----------------
         var title = Plate(_root, new Vector2(.5f, 1f), new Vector2(0f, -26f), new Vector2(520f, 58f), new Vector2(.5f, 1f));
-        var T = Label(title.transform, "XENO  //  SCAN", 24f, G,
+        var heading = Label(title.transform, "XENO  //  SCAN", 24f, G,
             TextAlignmentOptions.Center, new Vector2(.5f, 1f), new Vector2(0f, -6f), new Vector2(500f, 30f), new Vector2(.5f, 1f));
-        T.characterSpacing = 9f;
+        heading.characterSpacing = 9f;
         // a live subtitle so the title block earns its size
         _sub = Label(title.transform, "", 12f, Effects.GMid, TextAlignmentOptions.Center,
             new Vector2(.5f, 0f), new Vector2(0f, 6f), new Vector2(500f, 16f), new Vector2(.5f, 0f));

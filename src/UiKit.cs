@@ -20,7 +20,7 @@ namespace XenoBreach
         public static TMP_FontAsset Font;
         private static float _nextFont;
 
-        private class Click { public RectTransform Rect2; public Image Target; public Color Base; public Action OnClick; }
+        private class Click { public RectTransform Rect; public Image Target; public Color Base; public Action OnClick; }
         private static readonly List<Click> _clicks = new List<Click>();
 
         // Searches at most once every two seconds until a font has been found.
@@ -35,17 +35,17 @@ namespace XenoBreach
                 var all = UnityEngine.Object.FindObjectsOfType(Il2CppType.Of<TextMeshProUGUI>());
                 // Keyed by the native pointer, so one font counts once however many wrapper
                 // objects reach it.
-                var counts = new Dictionary<IntPtr, (TMP_FontAsset, int)>();
+                var counts = new Dictionary<IntPtr, (TMP_FontAsset Font, int Count)>();
                 foreach (var o in all)
                 {
                     var t = o.TryCast<TextMeshProUGUI>();
                     if (t == null || t.font == null) continue;
                     var p = t.font.Pointer;
                     // Keeps the first wrapper seen for a font and only bumps its count.
-                    counts[p] = counts.TryGetValue(p, out var v) ? (v.Item1, v.Item2 + 1) : (t.font, 1);
+                    counts[p] = counts.TryGetValue(p, out var v) ? (v.Font, v.Count + 1) : (t.font, 1);
                 }
                 // Take the most used one rather than the first: the scene holds plenty of rarely used fonts.
-                if (counts.Count > 0) Font = counts.Values.OrderByDescending(v => v.Item2).First().Item1;
+                if (counts.Count > 0) Font = counts.Values.OrderByDescending(v => v.Count).First().Font;
             }
             catch { }
         }
@@ -102,19 +102,19 @@ namespace XenoBreach
             return t;
         }
 
-        public static RectTransform Hovered => _hover?.Rect2;
+        public static RectTransform Hovered => _hover?.Rect;
 
         /// <summary>
         /// Stays registered until ForgetButtons is called with one of its ancestors.
         /// </summary>
         public static void Button(Image img, Action a) =>
-            _clicks.Add(new Click { Rect2 = img.rectTransform, Target = img, Base = img.color, OnClick = a });
+            _clicks.Add(new Click { Rect = img.rectTransform, Target = img, Base = img.color, OnClick = a });
 
         // Drops every click under root, along with any whose rect is already gone.
         public static void ForgetButtons(Transform root)
         {
             // Touching a destroyed native object can throw, so a throw counts as gone.
-            _clicks.RemoveAll(c => { try { return c.Rect2 == null || c.Rect2.IsChildOf(root); } catch { return true; } });
+            _clicks.RemoveAll(c => { try { return c.Rect == null || c.Rect.IsChildOf(root); } catch { return true; } });
             // Pad focus is left as it is, but Alive fails for any click no longer in the list.
             _hover = null;
         }
@@ -143,8 +143,8 @@ namespace XenoBreach
                     var c = _clicks[i];
                     try
                     {
-                        if (c.Rect2 == null || !c.Rect2.gameObject.activeInHierarchy) continue;
-                        if (RectTransformUtility.RectangleContainsScreenPoint(c.Rect2, m, null)) { hot = c; break; }
+                        if (c.Rect == null || !c.Rect.gameObject.activeInHierarchy) continue;
+                        if (RectTransformUtility.RectangleContainsScreenPoint(c.Rect, m, null)) { hot = c; break; }
                     }
                     catch { }
                 }
@@ -170,7 +170,7 @@ namespace XenoBreach
         {
             // The Contains check makes a click dropped by ForgetButtons count as dead even if its
             // rect still exists.
-            try { return c != null && c.Rect2 != null && c.Rect2.gameObject.activeInHierarchy && _clicks.Contains(c); }
+            try { return c != null && c.Rect != null && c.Rect.gameObject.activeInHierarchy && _clicks.Contains(c); }
             catch { }
             return false;
         }
@@ -214,13 +214,13 @@ namespace XenoBreach
             // With no focus alive, the first push only lands on First() and does not move.
             if (!Alive(_padFocus)) { First(); return; }
 
-            Vector2 from = Mid(_padFocus.Rect2);
+            Vector2 from = Mid(_padFocus.Rect);
             Click best = null;
             float bestScore = float.MaxValue;
             foreach (var c in _clicks)
             {
                 if (c == _padFocus || !Alive(c)) continue;
-                Vector2 d = Mid(c.Rect2) - from;
+                Vector2 d = Mid(c.Rect) - from;
                 float along = Vector2.Dot(d, dir);
                 if (along < 4f) continue;                        // behind us, or the same spot
                 // Example pushing up: a button 100 straight above scores 100. One 40 up and 60 to
@@ -240,7 +240,7 @@ namespace XenoBreach
             foreach (var c in _clicks)
             {
                 if (!Alive(c)) continue;
-                var p = Mid(c.Rect2);
+                var p = Mid(c.Rect);
                 // Height dominates and x only breaks ties. A button 100 units further left
                 // outweighs one that sits 1 unit higher.
                 float score = p.y - p.x * 0.01f;

@@ -88,12 +88,12 @@ namespace XenoBreach
             if (today != _day) { _day = today; _washedToday.Clear(); }
 
             // Cents each open venue takes from the stash on every tick.
-            int cutPerSec = Math.Max(0, Plugin.WashCentsPerSecond.Value);
+            int centsPerSec = Math.Max(0, Plugin.WashCentsPerSecond.Value);
             foreach (var (venue, hum, key) in venues)
             {
                 // The stash is checked per venue because an earlier venue in the same tick may
                 // have drained it.
-                if (Dirty <= 0 || cutPerSec <= 0 || raided.Contains(key)) continue;
+                if (Dirty <= 0 || centsPerSec <= 0 || raided.Contains(key)) continue;
 
                 bool open = false;
                 // A venue whose state cannot be read counts as closed.
@@ -102,7 +102,7 @@ namespace XenoBreach
 
                 // With 500 cents per tick and 300 left in the stash, it takes 300 and pays
                 // RoundToInt(300 × 0.85) = 255.
-                int take = Math.Min(Dirty, cutPerSec);
+                int take = Math.Min(Dirty, centsPerSec);
                 int keep = Mathf.RoundToInt(take * (1f - CutRate));
                 Dirty -= take;
                 _washedToday[key] = (_washedToday.TryGetValue(key, out int w) ? w : 0) + take;

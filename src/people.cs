@@ -319,7 +319,7 @@ internal static class People
                 Outline.Hide(fx.Mark);
                 try { if (fx.Pop != null) UnityEngine.Object.Destroy(fx.Pop.gameObject); } catch { }
                 foreach (var (bit, _) in fx.Bits) try { if (bit != null) UnityEngine.Object.Destroy(bit.gameObject); } catch { }
-                foreach (var s in fx.Sparks) try { if (s.Item1 != null) UnityEngine.Object.Destroy(s.Item1.gameObject); } catch { }
+                foreach (var s in fx.Sparks) try { if (s.Spark != null) UnityEngine.Object.Destroy(s.Spark.gameObject); } catch { }
                 _fx.RemoveAt(k);
             }
         }
@@ -336,7 +336,7 @@ internal static class People
         public int Amount;
         public Renderer[] Rends;
         public TextMeshProUGUI Pop;
-        public List<(Transform, Vector3, float)> Sparks = new();
+        public List<(Transform Spark, Vector3 Velocity, float Born)> Sparks = new();
         public List<(Image, float)> Bits = new();
     }
 
