@@ -388,7 +388,7 @@ internal static class ComboScreen {
                 if (Mathf.Repeat(t, 0.3f) < 0.15f) _flash.color = new Color(Effects.Bad.r, Effects.Bad.g, Effects.Bad.b, 0.22f);
                 // The shake starts at 9 px and decays to nothing over 0.45 s, then the panel snaps
                 // back to centre.
-                if (_holder != null) _holder.anchoredPosition = t < 0.45f ? UnityEngine.Random.insideUnitCircle * 9f * (1f - t / 0.45f) : Vector2.zero;
+                if (_holder != null) _holder.anchoredPosition = t < 0.45f ? Random.insideUnitCircle * 9f * (1f - t / 0.45f) : Vector2.zero;
                 // Same order as the win: close first, then the practice result or the report.
                 if (t > 1.8f) { var lt = _t; Close(); if (Practice.IsPracticeTarget(lt)) Practice.Lost(lt); else Investigation.Report(lt, lt.Who + " caught you skimming their phone."); }
                 break;

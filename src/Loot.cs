@@ -33,7 +33,7 @@ internal static class Loot
         catch { return 0; }
     }
 
-    public static int PeopleCap => System.Math.Max(0, Plugin.PeopleDailyCap.Value);   // per day, not per visit
+    public static int PeopleCap => Math.Max(0, Plugin.PeopleDailyCap.Value);   // per day, not per visit
     public static int PeopleDay = -1;                 // the in-game day PeopleTake belongs to
     public static int PeopleTake;
 
@@ -41,7 +41,7 @@ internal static class Loot
     /// Reading this resets the takings when the in-game day has changed. With a cap of 500 and 320
     /// taken, 180 is left. Once takings pass the cap it reads 0, never negative.
     /// </summary>
-    public static int PeopleLeft { get { if (PeopleDay != Today) { PeopleDay = Today; PeopleTake = 0; } return System.Math.Max(0, PeopleCap - PeopleTake); } }
+    public static int PeopleLeft { get { if (PeopleDay != Today) { PeopleDay = Today; PeopleTake = 0; } return Math.Max(0, PeopleCap - PeopleTake); } }
 
     static readonly Dictionary<string, int> _usedDay = new (); // id -> game-day it was last cleared out on
 

@@ -67,8 +67,8 @@ namespace XenoBreach
                         catch { }
                         // True when no minute has been seen yet, when the owner changed, or when
                         // the clock sits more than 2 minutes behind the last one seen.
-                        bool sameRun = _lastMin < 0 || owner != _lastOwner || now < _lastMin - 2;
-                        try { Saves.Arrive(sameRun); } catch (Exception e) { Warn("saves", e); }
+                        bool newGame = _lastMin < 0 || owner != _lastOwner || now < _lastMin - 2;
+                        try { Saves.Arrive(newGame); } catch (Exception e) { Warn("saves", e); }
                         _lastOwner = owner;
 
                         if (Plugin.ShowTip.Value)
@@ -87,7 +87,7 @@ namespace XenoBreach
                     }
                     if (ready)
                     {
-                        // Refreshed every second while ready, so the check at 406 compares against
+                        // Refreshed every second while ready, so the newGame check compares against
                         // the last minute before the scene was lost.
                         try { _lastMin = TimeOfDayManager.GameplayGameDay * 1440 + TimeOfDayManager.ClockHour * 60 + TimeOfDayManager.ClockMinute; }
                         catch { }

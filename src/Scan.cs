@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.Linq;
 using Nivalis;
+using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
@@ -21,7 +23,7 @@ internal static class Scan
     private static Image _tint, _sweep, _reticle;
     private static RawImage _lines;
     private static readonly Image[] _edges = new Image[4];
-    private static TMPro.TextMeshProUGUI _toast;
+    private static TextMeshProUGUI _toast;
     private static Image _toastBg, _toastAcc;
     private static float _alpha, _toastUntil, _toastAt, _since, _toastY;
 
@@ -134,7 +136,7 @@ internal static class Scan
         art.pivot = new Vector2(0.5f, 0); art.sizeDelta = new Vector2(0, 2);
         _toastAcc = acc;
 
-        _toast = UiKit.Text(tbrt, "", 20, Effects.GreenColor, TMPro.TextAlignmentOptions.Center);
+        _toast = UiKit.Text(tbrt, "", 20, Effects.GreenColor, TextAlignmentOptions.Center);
         UiKit.Stretch(_toast.rectTransform, 0, 0, 0, 0);
         _toast.characterSpacing = 2;
         _toastBg.gameObject.SetActive(false);
@@ -152,7 +154,7 @@ internal static class Scan
         public Target Subject;
         public float Since;
     }
-    private static readonly System.Collections.Generic.List<Box> _pool = new();
+    private static readonly List<Box> _pool = new();
     private static Box NewBox()
     {
         var b = new Box { Frame = UiKit.Rect("Mark", _boxes) };
@@ -168,11 +170,11 @@ internal static class Scan
     }
 
     // ---------- renderers: where a target's picture actually is ----------
-    private static readonly System.Collections.Generic.Dictionary<string, Renderer[]> _rend = new();
-    private static readonly System.Collections.Generic.HashSet<string> _drawn = new(), _drawnNow = new();
-    private static readonly System.Collections.Generic.List<ScanHud.Row> _rows = new();
-    private static readonly System.Collections.Generic.Dictionary<string, (bool open, float at)> _los = new();
-    private static readonly System.Collections.Generic.Dictionary<string, float> _noBodyAt = new();
+    private static readonly Dictionary<string, Renderer[]> _rend = new();
+    private static readonly HashSet<string> _drawn = new(), _drawnNow = new();
+    private static readonly List<ScanHud.Row> _rows = new();
+    private static readonly Dictionary<string, (bool open, float at)> _los = new();
+    private static readonly Dictionary<string, float> _noBodyAt = new();
 
     // A person whose skinned mesh hasn't streamed in yet has no body; look again, but at most every couple of
     // seconds. Other targets are cached as found, even when they turn out empty.
@@ -185,7 +187,7 @@ internal static class Scan
         // _noBodyAt.
         if (t.IsPerson && _noBodyAt.TryGetValue(t.Id, out float when) && Time.unscaledTime - when < 2f)
             return System.Array.Empty<Renderer>();
-        var keep = new System.Collections.Generic.List<Renderer>();
+        var keep = new List<Renderer>();
         try
         {
             foreach (var x in t.Root.GetComponentsInChildren<Renderer>(false))
@@ -217,7 +219,7 @@ internal static class Scan
         box = default;
         var rs = Renderers(t);
         Bounds b;
-        if (rs.Length > 0) { b = rs[0].bounds; for (int i = 1; i < rs.Length; i++) b.Encapsulate(rs[0 + i].bounds); }
+        if (rs.Length > 0) { b = rs[0].bounds; for (int i = 1; i < rs.Length; i++) b.Encapsulate(rs[i].bounds); }
         else b = new Bounds(t.Point, Vector3.one * 0.5f);
 
         float minx = float.MaxValue, miny = float.MaxValue, maxx = float.MinValue, maxy = float.MinValue;
@@ -356,7 +358,7 @@ internal static class Scan
             var mid = new Vector2(Screen.width, Screen.height) * 0.5f / Scale;
             float range = Plugin.ScanRange.Value * (Shop.Has("scan1") ? 1.5f : 1f);
 
-            var cands = new System.Collections.Generic.List<(Target t, Rect box, float dist, Box b)>();
+            var cands = new List<(Target t, Rect box, float dist, Box b)>();
             foreach (var t in Security.Targets.Concat(Loot.Targets).Concat(People.Targets))
             {
                 if (t.Root == null) continue;

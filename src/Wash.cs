@@ -132,7 +132,7 @@ namespace XenoBreach
         {
             // A 12000-cent stash loses 3000 at 25%, or 1200 with cap1. A stash of a few cents
             // rounds to zero and nothing is seized.
-            int cut = UnityEngine.Mathf.RoundToInt(Dirty * SeizePct);
+            int cut = Mathf.RoundToInt(Dirty * SeizePct);
             if (cut <= 0) return;
             Dirty -= cut;
             Note("-" + D(cut) + " seized by the investigation");
