@@ -20,7 +20,7 @@ namespace XenoBreach
     /// </summary>
     internal static class Practice
     {
-        public const string KindCamera = "cam", Vend = "vend", KindPeople = "ppl";
+        public const string KindCamera = "cam", KindVend = "vend", KindPeople = "ppl";
         private static readonly HashSet<string> _passed = new HashSet<string>();
         private static bool _loaded;
         private static string FilePath => Path.Combine(Paths.ConfigPath, "com.zenrobex.xenobreach.practice.txt");
@@ -71,7 +71,7 @@ namespace XenoBreach
         /// People must be tested before IsLoot, because people also report IsLoot and would
         /// otherwise map to the vending kind. A null target counts as a camera.
         /// </summary>
-        public static string KindOf(Target t) => t == null ? KindCamera : t.IsPerson ? KindPeople : t.IsLoot ? Vend : KindCamera;
+        public static string KindOf(Target t) => t == null ? KindCamera : t.IsPerson ? KindPeople : t.IsLoot ? KindVend : KindCamera;
         public static bool Passed(string kind) { Load(); return _passed.Contains(kind); }
 
         public static bool Needs(Target t) => !Passed(KindOf(t));
@@ -79,11 +79,11 @@ namespace XenoBreach
         public static bool Running => _active != null;
 
         private static string Title(string k) =>
-            k == KindCamera ? "PLANT A VIRUS" : k == Vend ? "REWIRE" : "SKIM";
+            k == KindCamera ? "PLANT A VIRUS" : k == KindVend ? "REWIRE" : "SKIM";
 
         private static string Hint(string k) =>
             k == KindCamera ? "STEER WITH WASD / ARROWS / STICK  ·  CLOSE LOOPS TO CORRUPT  ·  KEEP THE ANTIVIRUS OFF YOUR TRAIL"
-           : k == Vend ? "CLICK A TILE TO ROTATE IT  ·  RUN POWER FROM PWR TO PAY"
+           : k == KindVend ? "CLICK A TILE TO ROTATE IT  ·  RUN POWER FROM PWR TO PAY"
            : "PRESS THE DIRECTION OF AN ARROW TO POP IT  ·  POP THEM ALL  ·  NO EXTRA PRESSES";
 
         /// <summary>
@@ -112,13 +112,13 @@ namespace XenoBreach
                 Who = "TRAINING DUMMY",
                 Group = "SIMULATION",
                 Age = 0,
-                Kind = kind == KindPeople ? Kind.Person : kind == Vend ? Kind.VendingMachine : Kind.Camera,
+                Kind = kind == KindPeople ? Kind.Person : kind == KindVend ? Kind.VendingMachine : Kind.Camera,
             };
             Plugin.L.LogInfo("[practice] " + kind + " practice started");
             try
             {
                 if (kind == KindPeople) ComboScreen.Open(t);
-                else if (kind == Vend) WireScreen.Open(t);
+                else if (kind == KindVend) WireScreen.Open(t);
                 else InfectScreen.Open(t);
             }
             catch (Exception e) { Plugin.L.LogWarning("Practice start: " + e.Message); }

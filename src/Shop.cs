@@ -85,7 +85,7 @@ internal static class Shop
         Plugin.L.LogInfo($"[shop] bought {id} ({name}) for ${price}");
         Synth.Play(Synth.Granted, 0.6f);
         // The hack types carry Practice's kind ids, so buying one queues its practice run.
-        if (id == Practice.Vend || id == Practice.KindPeople) Practice.Queue(id);
+        if (id == Practice.KindVend || id == Practice.KindPeople) Practice.Queue(id);
         return $"OK|{name} bought for ${price:N0}. {Items[i].What}.";
     }
 
