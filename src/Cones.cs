@@ -69,18 +69,17 @@ namespace XenoBreach
             // The angle is used as the semi-angle about the aim axis. Very wide values
             // are halved, and the result is clamped so the cone stays drawable.
             float half = Mathf.Clamp(angle > 90f ? angle * 0.5f : angle, 5f, 70f);
-            float len = range;
-            float rim = len * Mathf.Tan(half * Mathf.Deg2Rad);
+            float rim = range * Mathf.Tan(half * Mathf.Deg2Rad);
 
             const int seg = 18;
             var verts = new Vector3[seg + 2];
             var tris = new int[seg * 6]; // 3 side + 3 cap
             verts[0] = Vector3.zero;          // apex
-            verts[seg + 1] = new Vector3(0f, 0f, len); // rim centre
+            verts[seg + 1] = new Vector3(0f, 0f, range); // rim centre
             for (int i = 0; i < seg; i++)
             {
                 float a = (i / (float)seg) * Mathf.PI * 2f;
-                verts[i + 1] = new Vector3(Mathf.Cos(a) * rim, Mathf.Sin(a) * rim, len);
+                verts[i + 1] = new Vector3(Mathf.Cos(a) * rim, Mathf.Sin(a) * rim, range);
             }
             for (int i = 0; i < seg; i++)
             {

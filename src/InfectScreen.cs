@@ -286,9 +286,9 @@ namespace XenoBreach
                 {
                     // The first trail cell was stepped onto from infection, so it always has an
                     // infected neighbour for the search below to land on.
-                    var back = _trail[0]; int bx = back.x, by = back.y;
+                    var back = _trail[0];
                     foreach (var cell in _trail) _g[cell.x, cell.y] = 0;
-                    _hx = bx; _hy = by;
+                    _hx = back.x; _hy = back.y;
                 }
                 // The first infected neighbour in right, left, up, down order wins. With an empty
                 // trail, the head searches from where it stands.

@@ -96,8 +96,7 @@ namespace XenoBreach
             // Ignore presses in the first moment after opening, so the press that opened it cannot pick.
             if (_opts == null || i < 0 || i >= _opts.Count || Time.unscaledTime - _openedAt < 0.4f) return;
             // Close() wipes the callback, so take the one we are going to fire first.
-            var pair = _opts[i];
-            string key = pair.Key, name = pair.Name;
+            var (key, name) = _opts[i];
             var cb = _done;
             // Closing before the callback lets it open a new picker, which Open would refuse while
             // this one still exists.
